@@ -1,0 +1,91 @@
+namespace Drametia.Infrastructure;
+
+public sealed class AppSettings
+{
+    public SignalingSettings Signaling { get; set; } = new();
+
+    public List<IceServerSettings> IceServers { get; set; } = new();
+
+    public TransferSettings Transfer { get; set; } = new();
+
+    public LanDiscoverySettings LanDiscovery { get; set; } = new();
+
+    public IdentitySettings Identity { get; set; } = new();
+
+    public string DownloadDirectory { get; set; } = string.Empty;
+
+    public ReceiveSettings Receive { get; set; } = new();
+
+    public AppearanceSettings Appearance { get; set; } = new();
+
+    public bool LanVisible { get; set; } = true;
+
+    /// <summary>Пользователь уже пропустил настройку правил брандмауэра.</summary>
+    public bool FirewallSetupSkipped { get; set; }
+}
+
+public sealed class IdentitySettings
+{
+    public string Name { get; set; } = string.Empty;
+}
+
+public sealed class LanDiscoverySettings
+{
+    public int UdpPort { get; set; } = 47820;
+
+    public int TcpPort { get; set; } = 47821;
+
+    public int AnnounceIntervalSeconds { get; set; } = 5;
+
+    public int TtlSeconds { get; set; } = 15;
+
+    public int CleanupIntervalSeconds { get; set; } = 2;
+}
+
+public sealed class SignalingSettings
+{
+    public string Url { get; set; } = string.Empty;
+
+    public int ConnectionTimeoutSeconds { get; set; } = 15;
+
+    public int ReconnectRetrySeconds { get; set; } = 3;
+}
+
+public sealed class IceServerSettings
+{
+    public string Kind { get; set; } = "stun";
+
+    public string Url { get; set; } = string.Empty;
+
+    public string? Username { get; set; }
+
+    public string? Credential { get; set; }
+}
+
+public sealed class TransferSettings
+{
+    public long ChunkSizeBytes { get; set; } = 1024 * 1024;
+
+    public int FragmentSizeBytes { get; set; } = 64 * 1024;
+
+    public long SendWindowBytes { get; set; } = 32L * 1024 * 1024;
+
+    public int StatePersistSeconds { get; set; } = 5;
+
+    public int PeerTimeoutSeconds { get; set; } = 120;
+}
+
+public sealed class AppearanceSettings
+{
+    /// <summary>Файл логотипа в Assets/.</summary>
+    public string LogoFile { get; set; } = "Assets/Drametia-logo.png";
+
+    /// <summary>Файл иконки в Assets/.</summary>
+    public string IconFile { get; set; } = "Assets/Drametia.ico";
+}
+
+public sealed class ReceiveSettings
+{
+    /// <summary>Принимать входящие файлы без диалога подтверждения.</summary>
+    public bool AutoAccept { get; set; }
+}

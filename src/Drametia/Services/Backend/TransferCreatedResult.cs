@@ -1,0 +1,3 @@
+namespace Drametia.Services;
+
+public sealed record TransferCreatedResult(Guid TransferId, string HumanCode);

@@ -1,0 +1,3 @@
+namespace Drametia.Services;
+
+public sealed record TransferFailedEvent(TransferFailureReason Reason, string? Message = null);

@@ -1,0 +1,8 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Drametia.Services;
+
+namespace Drametia.Views;
+
+/// <summary>The photo tool the user picks from the menu.</summary>
+public enum PhotoToolMode { RemoveBackground, ReduceSize, Resize, PngToSvg, PngToIco }
