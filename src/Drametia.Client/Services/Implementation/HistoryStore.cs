@@ -11,7 +11,8 @@ public sealed class HistoryStore : IHistoryStore
     private static readonly SemaphoreSlim Gate = new(1, 1);
     // Shared named semaphore: serializes HistoryStore across processes, e.g. a stale instance from a
     // previous client release and the one that just launched.
-    private static readonly Semaphore FileLock = new(1, 1, @"Local\Drametia.HistoryStore");
+    // (Los semáforos con nombre solo existen en Windows; fuera de él basta uno del proceso.)
+    private static readonly Semaphore FileLock = OperatingSystem.IsWindows() ? new(1, 1, @"Local\Drametia.HistoryStore") : new(1, 1);
 
     public async Task<List<DownloadHistoryEntry>> LoadAsync(CancellationToken ct)
     {
