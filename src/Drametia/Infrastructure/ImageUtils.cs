@@ -45,7 +45,7 @@ public static class ImageUtils
         var cropped = new byte[cw * ch * 4];
         for (int y = 0; y < ch; y++)
         {
-            Buffer.BlockCopy(src, ((minY + y) * w + minX) * 4, cropped, y * cw * 4, cw * 4);
+            System.Buffer.BlockCopy(src, ((minY + y) * w + minX) * 4, cropped, y * cw * 4, cw * 4);
         }
 
         return (cropped, cw, ch);

@@ -19,17 +19,17 @@ public interface IFileTransferService
     /// Starts a new transfer for sending files.
     /// Returns a session with a human readable code.
     /// </summary>
-    Task<TransferSession> StartSendAsync(IReadOnlyList<TransferFileInfo> files, string? existingTransferId, CancellationToken ct, ISignalingService? signaling = null);
+    Task<TransferSession> StartSendAsync(IReadOnlyList<TransferFileInfo> files, string? existingTransferId = null, CancellationToken ct = default, ISignalingService? signaling = null);
 
     /// <summary>
     /// Starts the receive side: resolves the code, negotiates the transfer
     /// and downloads all files to <paramref name="downloadDirectory"/>
     /// (or the default download folder if null).
     /// </summary>
-    Task<TransferSession> StartReceiveAsync(string humanCode, CancellationToken ct, ISignalingService? signaling = null, string? downloadDirectory = null);
+    Task<TransferSession> StartReceiveAsync(string humanCode, CancellationToken ct = default, ISignalingService? signaling = null, string? downloadDirectory = null);
 
     /// <summary>Resolves a human code into transfer metadata without downloading.</summary>
-    Task<TransferMetadata?> ResolveCodeAsync(string humanCode, CancellationToken ct, ISignalingService? signaling = null);
+    Task<TransferMetadata?> ResolveCodeAsync(string humanCode, CancellationToken ct = default, ISignalingService? signaling = null);
 
     /// <summary>Cancels an ongoing transfer.</summary>
     void Cancel(TransferSession session);

@@ -9,7 +9,7 @@ namespace Drametia.Services;
 public interface IHistoryStore
 {
     /// <summary>Loads all history entries.</summary>
-    Task<List<DownloadHistoryEntry>> LoadAsync(CancellationToken ct);
+    Task<List<DownloadHistoryEntry>> LoadAsync(CancellationToken ct = default);
 
     /// <summary>Appends an entry to the history.</summary>
     Task AppendAsync(DownloadHistoryEntry entry, CancellationToken ct);
@@ -18,5 +18,5 @@ public interface IHistoryStore
     Task ClearAsync(CancellationToken ct);
 
     /// <summary>Removes all entries of one direction.</summary>
-    Task ClearDirectionAsync(TransferDirection direction, CancellationToken ct);
+    Task ClearDirectionAsync(TransferDirection direction, CancellationToken ct = default);
 }

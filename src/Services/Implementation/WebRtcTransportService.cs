@@ -414,7 +414,7 @@ public sealed class WebRtcPeerSession : IWebRtcPeerSession, IAsyncDisposable
                 _connectionKind = (local.Contains("relay", StringComparison.OrdinalIgnoreCase)
                                    || remote.Contains("relay", StringComparison.OrdinalIgnoreCase))
                     ? TransferConnectionKind.Relay
-                    : TransferConnectionKind.Direct;
+                    : TransferConnectionKind.P2P;
                 AppLogger.Info("Par candidato seleccionado: local=" + local + " remoto=" + remote);
             }
         }

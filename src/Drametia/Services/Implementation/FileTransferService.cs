@@ -424,7 +424,7 @@ public sealed class FileTransferService : IFileTransferService
         }
 
         session.ConnectionKind = peer.ConnectionKind;
-        SetState(session, peer.ConnectionKind == TransferConnectionKind.Relay ? TransferState.Relayed : TransferState.Connected);
+        SetState(session, peer.ConnectionKind == TransferConnectionKind.Relay ? TransferState.ConnectedRelay : TransferState.ConnectedP2P);
         return peer;
     }
 
@@ -874,7 +874,7 @@ public sealed class FileTransferService : IFileTransferService
         }
 
         session.ConnectionKind = peer.ConnectionKind;
-        SetState(session, peer.ConnectionKind == TransferConnectionKind.Relay ? TransferState.Relayed : TransferState.Connected);
+        SetState(session, peer.ConnectionKind == TransferConnectionKind.Relay ? TransferState.ConnectedRelay : TransferState.ConnectedP2P);
         return peer;
     }
 

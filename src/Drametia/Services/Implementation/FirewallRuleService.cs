@@ -95,7 +95,7 @@ public sealed class FirewallRuleService
                   : hasAllowPrivate ? FirewallAccessState.Allowed
                   : hasBlock ? FirewallAccessState.Blocked
                   : hasAllowPublic ? FirewallAccessState.Allowed
-                  : FirewallAccessState.Unknown;
+                  : FirewallAccessState.NoRule;
         return new FirewallStatus(state, hasAllowPublic && hasBlock);
     }
 

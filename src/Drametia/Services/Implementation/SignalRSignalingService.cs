@@ -256,11 +256,11 @@ public sealed class SignalRSignalingService : ISignalingService, IAsyncDisposabl
         MessageReceived?.Invoke(this, new SignalingEventArgs(
             kind,
             transferId,
-            sdp: dto.Sdp,
-            sdpType: dto.SdpType,
-            candidate: dto.Candidate,
-            mid: dto.Mid,
-            error: dto.Error));
+            Sdp: dto.Sdp,
+            SdpType: dto.SdpType,
+            Candidate: dto.Candidate,
+            CandidateMid: dto.Mid,
+            Error: dto.Error));
     }
 
     private void RaiseConnectionStateChanged(bool connected)

@@ -161,7 +161,7 @@ namespace Drametia.Services.Implementation
         {
             _settings = settings;
             _http = new global::System.Net.Http.HttpClient { Timeout = global::System.TimeSpan.FromSeconds(15) };
-            _http.DefaultRequestHeaders.UserAgent.ParseAdd($"Drametia/{global::Drametia.Infrastructure.AppVersion.Current}");
+            _http.DefaultRequestHeaders.UserAgent.ParseAdd($"Drametia/{(global::Drametia.Infrastructure.AppVersion.Current)}");
             _data = Load();
         }
 

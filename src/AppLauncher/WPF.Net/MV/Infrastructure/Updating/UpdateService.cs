@@ -27,7 +27,7 @@ public sealed class UpdateService : IUpdateService
 
     // Estado compartido entre el consultor y los consumidores. Todo el acceso pasa
     // por <see cref="SetState"/> o por getters bloqueados.
-    private UpdateCheckStatus _status = UpdateCheckStatus.Unknown;
+    private UpdateCheckStatus _status = UpdateCheckStatus.NotChecked;
 
     private string? _latestVersion;
     private string? _releaseNotes;
