@@ -1,7 +1,6 @@
 #pragma warning disable 105
 using Microsoft.Extensions.DependencyInjection;
 using Drametia;
-using Drametia.Drametia_XamlTypeInfo;
 using Drametia.Services;
 using Drametia.Services.Implementation;
 using Drametia.ViewModels;
@@ -9,7 +8,7 @@ using Drametia.ViewModels;
 namespace Drametia
 {
     /// <summary>Provides application-specific behavior to supplement the default Application class.</summary>
-    public class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+    public partial class App : global::Microsoft.UI.Xaml.Application
     {
         /// <summary>Argumento de la línea de comandos: aplica la actualización descargada sobre el ejecutable indicado.</summary>
         public const string ApplyUpdateArgument = "--apply-update";
@@ -18,11 +17,6 @@ namespace Drametia
         private bool _loggedIn;
         /// <summary>Cola del hilo de la UI (original) para despachar desde hilos en segundo plano.</summary>
         private Microsoft.UI.Dispatching.DispatcherQueue _uiQueue;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private bool _contentLoaded;
-        /// <summary>Proveedor de metadatos XAML.</summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::Drametia.Drametia_XamlTypeInfo.XamlMetaDataProvider __appProvider;
         /// <summary>Servicios de la aplicación.</summary>
         public static System.IServiceProvider Services { get; private set; }
         /// <summary>Ventana principal.</summary>
@@ -240,76 +234,13 @@ namespace Drametia
             services.AddSingleton<Drametia.ViewModels.AdminViewModel>();
             return services.BuildServiceProvider();
         }
-
-        /// <summary>Loads the components defined in XAML.</summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///App.xaml");
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator);
-        }
-        /// <summary>
-        /// AppProvider property.
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        private global::Drametia.Drametia_XamlTypeInfo.XamlMetaDataProvider _AppProvider
-        {
-            get
-            {
-                if (__appProvider == null)
-                {
-                    __appProvider = new global::Drametia.Drametia_XamlTypeInfo.XamlMetaDataProvider();
-                }
-                return __appProvider;
-            }
-        }
-        /// <summary>
-        /// GetXamlType(Type)
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(global::System.Type type)
-        {
-            return _AppProvider.GetXamlType(type);
-        }
-        /// <summary>
-        /// GetXamlType(String)
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(string fullName)
-        {
-            return _AppProvider.GetXamlType(fullName);
-        }
-        /// <summary>
-        /// GetXmlnsDefinitions()
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public global::Microsoft.UI.Xaml.Markup.XmlnsDefinition[] GetXmlnsDefinitions()
-        {
-            return _AppProvider.GetXmlnsDefinitions();
-        }
     }
     /// <summary>Ventana de acceso.</summary>
-    public sealed class LoginWindow : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class LoginWindow : global::Microsoft.UI.Xaml.Window
     {
         private readonly Drametia.ViewModels.LoginViewModel _vm;
         /// <summary>Indica que la ventana ya se centró en la pantalla.</summary>
         private bool _centered;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::Microsoft.UI.Xaml.Controls.Grid RootPanel;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::Microsoft.UI.Xaml.Controls.Image LogoImage;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private global::Microsoft.UI.Xaml.Controls.PasswordBox PasswordInput;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private bool _contentLoaded;
         /// <summary>Se emite cuando el login fue exitoso.</summary>
         public event System.EventHandler LoggedIn;
         /// <summary>Inicializa una nueva instancia de <see cref="LoginWindow"/>.</summary>
@@ -386,64 +317,12 @@ namespace Drametia
                 _ = TryLoginAsync();
             }
         }
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///LoginWindow.xaml");
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
-        /// <summary>
-        /// Connect()
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public void Connect(int connectionId, object target)
-        {
-            switch(connectionId)
-            {
-            case 2:
-                this.RootPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                this.RootPanel.KeyDown += this.OnRootKeyDown;
-                break;
-            case 31:
-                this.LogoImage = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
-                break;
-            case 32:
-                this.PasswordInput = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.PasswordBox>(target);
-                ((global::Microsoft.UI.Xaml.Controls.PasswordBox)this.PasswordInput).PasswordChanged += this.OnPasswordChanged;
-                break;
-            case 33:
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target)).Click += this.OnLoginClick;
-                break;
-            default:
-                break;
-            }
-            this._contentLoaded = true;
-        }
-        /// <summary>
-        /// GetBindingConnector(int connectionId, object target)
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
-        {
-            return null;
-        }
     }
     /// <summary>Ventana principal.</summary>
-    public sealed class MainWindow : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
     {
         /// <summary>Indica que la ventana ya se centró en la pantalla.</summary>
         private bool _centered;
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        private bool _contentLoaded;
         /// <summary>Inicializa la ventana.</summary>
         public MainWindow()
         {
@@ -463,77 +342,6 @@ namespace Drametia
             }
             _centered = true;
             Drametia.Infrastructure.WindowPlacement.CenterOnScreen(this);
-        }
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///MainWindow.xaml");
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
-        /// <summary>
-        /// Connect()
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public void Connect(int connectionId, object target)
-        {
-            this._contentLoaded = true;
-        }
-        /// <summary>
-        /// GetBindingConnector(int connectionId, object target)
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
-        {
-            return null;
-        }
-    }
-    /// <summary>Punto de entrada de la aplicación.</summary>
-    public static class Program
-    {
-        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
-        [global::System.STAThreadAttribute]
-        private static void Main(string[] args)
-        {
-            global::WinRT.ComWrappersSupport.InitializeComWrappers();
-            global::Microsoft.UI.Xaml.Application.Start((p) => 
-            {
-                var context = new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
-                global::System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-                _ = new global::Drametia.App();
-            });
-        }
-    }
-}
-namespace Drametia.Drametia_XamlTypeInfo
-{
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2608")]
-    [global::System.Diagnostics.DebuggerNonUserCode]
-    public sealed class XamlMetaDataProvider : global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
-    {
-        private XamlTypeInfoProvider _provider;
-        private XamlTypeInfoProvider Provider => _provider??= new XamlTypeInfoProvider();
-        [global::Windows.Foundation.Metadata.DefaultOverload]
-        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(global::System.Type type)
-        {
-            return Provider.GetXamlTypeByType(type);
-        }
-        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(string fullName)
-        {
-            return Provider.GetXamlTypeByName(fullName);
-        }
-        public global::Microsoft.UI.Xaml.Markup.XmlnsDefinition[] GetXmlnsDefinitions()
-        {
-            return new global::Microsoft.UI.Xaml.Markup.XmlnsDefinition[0];
         }
     }
 }

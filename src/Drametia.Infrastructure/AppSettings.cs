@@ -40,6 +40,12 @@ public sealed class LanDiscoverySettings
     public int TtlSeconds { get; set; } = 15;
 
     public int CleanupIntervalSeconds { get; set; } = 2;
+
+    /// <summary>Dirección a la que se envían los anuncios y consultas UDP (difusión por defecto).</summary>
+    public string TargetAddress { get; set; } = "255.255.255.255";
+
+    /// <summary>Puerto UDP de destino de anuncios y consultas; 0 = el mismo <see cref="UdpPort"/>.</summary>
+    public int TargetPort { get; set; }
 }
 
 public sealed class SignalingSettings

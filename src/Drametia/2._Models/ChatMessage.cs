@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media;
 
 namespace Drametia.Models;
 
@@ -15,4 +17,13 @@ public sealed partial class ChatMessage : ObservableObject
 
     /// <summary>Short local time (HH:mm) shown under the bubble.</summary>
     public string DisplayTime => Timestamp.ToLocalTime().ToString("HH:mm");
+
+    /// <summary>Los mensajes propios van a la derecha; los del par, a la izquierda.</summary>
+    public HorizontalAlignment Alignment => IsMine ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+
+    public Brush BubbleBrush => new SolidColorBrush(IsMine ? Windows.UI.Color.FromArgb(255, 0, 103, 192) : Windows.UI.Color.FromArgb(255, 230, 230, 230));
+
+    public Brush NameBrush => new SolidColorBrush(Windows.UI.Color.FromArgb(255, 120, 120, 120));
+
+    public Brush TextBrush => new SolidColorBrush(IsMine ? Windows.UI.Color.FromArgb(255, 255, 255, 255) : Windows.UI.Color.FromArgb(255, 0, 0, 0));
 }

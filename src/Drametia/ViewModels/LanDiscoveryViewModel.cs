@@ -244,7 +244,7 @@ public sealed partial class LanDiscoveryViewModel : ObservableObject
                 device.IpAddress, device.TcpPort, Guid.Empty, _identity.DeviceName, _auth.Username ?? string.Empty, CancellationToken.None);
             AppLogger.Info($"[LAN-Send] Conexión TCP establecida con {device.IpAddress}:{device.TcpPort}.");
             signaling.Pin = PinRequired && !string.IsNullOrWhiteSpace(PinCode) ? PinCode.Trim() : null;
-            _session = await _transfer.StartSendAsync(files, relayUri: null, CancellationToken.None, preConnected: signaling);
+            _session = await _transfer.StartSendAsync(files, null, CancellationToken.None, signaling);
             AppLogger.Info($"[LAN-Send] Transferencia creada: {_session.Metadata.TransferId} (HumanCode={_session.Metadata.HumanCode}).");
             StatusText = $"Enviando {files.Count} archivo(s) a {device.DeviceName}…";
             StartProgressTimer();

@@ -94,8 +94,9 @@ public sealed partial class LanConnectionViewModel : ObservableObject
                 Connection.RemoteTcpPort,
                 Guid.Empty,
                 _identity.DeviceName,
-                _auth.Username ?? string.Empty);
-            var session = await _transfer.StartSendAsync(files, signalingService: signaling);
+                _auth.Username ?? string.Empty,
+                CancellationToken.None);
+            var session = await _transfer.StartSendAsync(files, signaling: signaling);
             Outgoing.Add(new OutgoingTransferItem(session, Connection.PeerLabel));
         }
         catch (Exception ex)
@@ -135,7 +136,7 @@ public sealed partial class LanConnectionViewModel : ObservableObject
         try
         {
             var responder = item.Offer.CreateResponderSignaling(_identity.DeviceName, _auth.Username ?? string.Empty);
-            var session = await _transfer.StartReceiveAsync(item.Offer.Metadata.HumanCode, signalingService: responder);
+            var session = await _transfer.StartReceiveAsync(item.Offer.Metadata.HumanCode, signaling: responder);
             item.Session = session;
         }
         catch (Exception ex)
