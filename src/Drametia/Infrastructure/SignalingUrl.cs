@@ -20,7 +20,9 @@ public static class SignalingUrl
                 ? "http"
                 : uri.Scheme;
 
-        var builder = new UriBuilder(scheme, uri.Host, uri.Port, path);
+        // La consulta (?limit=…) va aparte: en la ruta se escaparía como %3F.
+        int query = path.IndexOf('?');
+        var builder = query < 0 ? new UriBuilder(scheme, uri.Host, uri.Port, path) : new UriBuilder(scheme, uri.Host, uri.Port, path[..query], path[query..]);
         return builder.Uri.ToString();
     }
 }

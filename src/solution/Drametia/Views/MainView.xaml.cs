@@ -32,7 +32,9 @@ public sealed partial class MainView : UserControl
         _selectedBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["AccentFillColorTertiaryBrush"];
 
         var auth = (IAuthService)App.Services.GetService(typeof(IAuthService))!;
-        _navButtons.Add(TransferButton);
+        _navButtons.AddRange([TransferButton, DevicesButton, LanButton, ToolsButton, AdminButton]);
+        if (!auth.CanSeeDevices) DevicesButton.Visibility = Visibility.Collapsed;
+        if (!auth.CanSeeTools) ToolsButton.Visibility = Visibility.Collapsed;
         if (!auth.IsAdmin)
         {
             AdminButton.Visibility = Visibility.Collapsed;
@@ -179,7 +181,21 @@ public sealed partial class MainView : UserControl
             case "admin":
                 ContentHost.Content = new AdminView();
                 break;
+            case "devices":
+                ContentHost.Content = new DevicesView();
+                break;
+            case "lan":
+                ContentHost.Content = new LanDiscoveryView();
+                break;
         }
+    }
+
+    /// <summary>Menú de herramientas de fotos: abre la herramienta elegida.</summary>
+    private void OnToolClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuFlyoutItem { Tag: string tag } || !Enum.TryParse<PhotoToolMode>(tag, out var mode)) return;
+        NavigateTo(ToolsButton);
+        ContentHost.Content = new PhotoToolView(mode);
     }
 
     private async void OnSettingsClick(object sender, RoutedEventArgs e)
