@@ -1,6 +1,8 @@
 // Sustituto (stand-in) de DataChannelDotnet. En lugar de ICE/DTLS/SCTP, la oferta lleva un extremo TCP
 // de escucha en 127.0.0.1 y el que responde se conecta a él; cada mensaje va con un prefijo de longitud
 // de 4 bytes, así el canal es fiable, ordenado y conserva los límites de cada mensaje. Nunca hay relay.
+// Como en WebRTC (DCEP), el canal abre antes en el lado que responde y el que ofrece abre al recibir su
+// confirmación, que sale tras una latencia de asociación simulada (AssociationDelay).
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -28,6 +30,7 @@ namespace DataChannelDotnet.Impl
         private const string EndpointAttribute = "a=x-tcp-endpoint:";
         private const string TokenAttribute = "a=x-token:";
         private const string LabelAttribute = "a=x-label:";
+        private static readonly TimeSpan AssociationDelay = TimeSpan.FromMilliseconds(50);
 
         private readonly object _lock = new();
         private TcpListener? _listener;
@@ -112,6 +115,8 @@ namespace DataChannelDotnet.Impl
                     if (hello is not null && System.Text.Encoding.UTF8.GetString(hello) == _token)
                     {
                         listener.Stop();
+                        // Confirmación de apertura del otro lado (mensaje vacío).
+                        if (await TcpDataChannel.ReadMessageAsync(stream) is null) throw new IOException("Conexión cerrada al abrir.");
                         Connected(client, _channel!);
                         return;
                     }
@@ -130,7 +135,9 @@ namespace DataChannelDotnet.Impl
                 var client = new TcpClient();
                 await client.ConnectAsync(endpoint);
                 var channel = new TcpDataChannel(Attribute(remoteSdp, LabelAttribute) ?? string.Empty);
-                TcpDataChannel.WriteMessage(client.GetStream(), System.Text.Encoding.UTF8.GetBytes(_token));
+                var stream = client.GetStream();
+                TcpDataChannel.WriteMessage(stream, System.Text.Encoding.UTF8.GetBytes(_token));
+                channel.SendGate = Task.Delay(AssociationDelay).ContinueWith(_ => TcpDataChannel.WriteMessage(stream, ReadOnlySpan<byte>.Empty));
                 OnDataChannel?.Invoke(this, channel);
                 Connected(client, channel);
             }
@@ -196,10 +203,14 @@ namespace DataChannelDotnet.Impl
         public event Action<IRtcDataChannel, string>? OnError;
         public event Action<IRtcDataChannel, RtcBinaryReceivedEventArgs>? OnBinaryReceivedSafe;
 
+        /// <summary>Lo que debe salir antes que cualquier mensaje (la confirmación de apertura).</summary>
+        internal Task SendGate { get; set; } = Task.CompletedTask;
+
         public void Send(ReadOnlySpan<byte> data)
         {
             var stream = _stream;
             if (!_open || stream is null) throw new InvalidOperationException("El canal no está abierto.");
+            SendGate.Wait();
             lock (_writeLock) WriteMessage(stream, data);
         }
 

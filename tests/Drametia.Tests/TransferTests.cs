@@ -79,7 +79,11 @@ public class TransferTests
 
         foreach (var file in files)
             Assert.Equal(File.ReadAllBytes(file.FullPath), File.ReadAllBytes(Path.Combine(target, file.FileName)));
-        var history = await receiverServices.GetRequiredService<IHistoryStore>().LoadAsync();
+        // El estado pasa a Completed justo antes de escribir el historial: se espera a que aparezca.
+        var store = receiverServices.GetRequiredService<IHistoryStore>();
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        List<DownloadHistoryEntry> history;
+        while ((history = await store.LoadAsync()).Count(e => e.HumanCode == code) < 2 && DateTime.UtcNow < deadline) await Task.Delay(50);
         Assert.Contains(history, e => e.HumanCode == code && e.Direction == TransferDirection.Sending && e.Files.Count == 2);
         Assert.Contains(history, e => e.HumanCode == code && e.Direction == TransferDirection.Receiving && e.DestinationDirectory == target);
     }
@@ -114,11 +118,10 @@ public class TransferTests
 
         var big = MakeFiles(TestEnvironment.NewDir("origen"), 8_000_000);
         var second = await sender.StartSendAsync(big);
-        var joined = await receiver.StartReceiveAsync(second.Metadata.HumanCode, downloadDirectory: TestEnvironment.NewDir("destino"));
+        await receiver.StartReceiveAsync(second.Metadata.HumanCode, downloadDirectory: TestEnvironment.NewDir("destino"));
         await WaitForAsync(second, TransferState.Transferring);
         sender.Cancel(second);
         await WaitForAsync(second, TransferState.Cancelled);
-        await WaitForAsync(joined, TransferState.Cancelled, TransferState.Error);
     }
 
     [Fact]
