@@ -200,14 +200,14 @@ public static class ServerApp
         admin.MapGet("/audit", (int? limit) => store.RecentAudit(limit ?? 100));
 
         // Versión publicada: la de la sección Release (versión, notas y el archivo que se descarga).
-        app.MapGet("/api/version", () =>
+        app.MapGet("/api/version", (HttpContext ctx) =>
         {
             var version = config["Release:Version"];
             var file = config["Release:File"];
             if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(file) || !File.Exists(file)) return Results.NotFound();
             using var stream = File.OpenRead(file);
             var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream));
-            return Results.Ok(new { version, url = "/api/version/" + Uri.EscapeDataString(Path.GetFileName(file)), notes = config["Release:Notes"], sizeBytes = stream.Length, sha256 = sha });
+            return Results.Ok(new { version, url = $"{ctx.Request.Scheme}://{ctx.Request.Host}/api/version/{Uri.EscapeDataString(Path.GetFileName(file))}", notes = config["Release:Notes"], sizeBytes = stream.Length, sha256 = sha });
         });
         app.MapGet("/api/version/{fileName}", (string fileName) =>
         {
