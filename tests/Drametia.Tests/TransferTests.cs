@@ -12,6 +12,13 @@ public class TransferTests
     /// <summary>Los servicios de transferencia unidos como en App.ConfigureServices, ya con sesión iniciada.</summary>
     internal static async Task<IServiceProvider> SignedInClientAsync(AppSettings settings, string user, string password)
     {
+        var provider = Client(settings);
+        Assert.True((await provider.GetRequiredService<IAuthService>().LoginAsync(user, password)).IsSuccess);
+        return provider;
+    }
+
+    internal static IServiceProvider Client(AppSettings settings)
+    {
         var services = new ServiceCollection();
         services.AddSingleton(settings);
         services.AddSingleton<IAuthService, AuthService>();
@@ -23,9 +30,7 @@ public class TransferTests
         services.AddSingleton<IResumeStateStore, ResumeStateStore>();
         services.AddSingleton<IHistoryStore, HistoryStore>();
         services.AddSingleton<IFileTransferService, FileTransferService>();
-        var provider = services.BuildServiceProvider();
-        Assert.True((await provider.GetRequiredService<IAuthService>().LoginAsync(user, password)).IsSuccess);
-        return provider;
+        return services.BuildServiceProvider();
     }
 
     internal static AppSettings SmallChunks(AppSettings settings)
