@@ -21,14 +21,13 @@ public sealed partial class OutgoingTransferItem : ObservableObject
         : $"{Session.Metadata.Files.Count} archivos";
 
     [ObservableProperty] private string _statusText = string.Empty;
-    [ObservableProperty] private double _percent;
 
     public bool IsActive => Session.State is not (TransferState.Completed or TransferState.Error or TransferState.Cancelled);
 
     /// <summary>Refresca el progreso desde la sesión (lo llama el temporizador de la vista).</summary>
     public void UpdateTimer()
     {
-        (Percent, StatusText) = LanTransferProgress.Describe(Session);
+        StatusText = LanTransferProgress.Describe(Session);
         OnPropertyChanged(nameof(IsActive));
     }
 }
@@ -56,7 +55,6 @@ public sealed partial class IncomingOfferItem : ObservableObject
     [ObservableProperty] private bool _isRejected;
     [ObservableProperty] private bool _isCancelled;
     [ObservableProperty] private string _statusText;
-    [ObservableProperty] private double _percent;
     [ObservableProperty] private TransferSession? _session;
 
     public bool IsActive => IsPending || IsReceiving;
@@ -65,7 +63,7 @@ public sealed partial class IncomingOfferItem : ObservableObject
     public void UpdateTimer()
     {
         if (Session is null) return;
-        (Percent, StatusText) = LanTransferProgress.Describe(Session);
+        StatusText = LanTransferProgress.Describe(Session);
         if (Session.State is TransferState.Completed or TransferState.Error or TransferState.Cancelled)
         {
             IsReceiving = false;
@@ -77,7 +75,7 @@ public sealed partial class IncomingOfferItem : ObservableObject
 
 internal static class LanTransferProgress
 {
-    public static (double Percent, string Text) Describe(TransferSession session)
+    public static string Describe(TransferSession session)
     {
         long done, total;
         lock (session.Sync)
@@ -85,14 +83,12 @@ internal static class LanTransferProgress
             done = session.Progress.TransferredBytes;
             total = session.Progress.TotalBytes;
         }
-        double percent = total > 0 ? Math.Min(100, done * 100.0 / total) : 0;
-        string text = session.State switch
+        return session.State switch
         {
             TransferState.Completed => "Completado.",
             TransferState.Error => "Error: " + (session.ErrorMessage ?? "error desconocido"),
             TransferState.Cancelled => "Cancelado.",
             _ => $"{TransferDisplay.FormatBytes(done)} / {TransferDisplay.FormatBytes(total)}",
         };
-        return (percent, text);
     }
 }
