@@ -123,9 +123,9 @@ public class TransferTests
 
         var big = MakeFiles(TestEnvironment.NewDir("origen"), 8_000_000);
         var second = await sender.StartSendAsync(big);
+        // Se cancela en cuanto empieza a enviar: 8 MB en loopback pueden terminar entre dos sondeos del estado.
+        sender.SessionStateChanged += s => { if (s == second && s.State == TransferState.Transferring) sender.Cancel(s); };
         await receiver.StartReceiveAsync(second.Metadata.HumanCode, downloadDirectory: TestEnvironment.NewDir("destino"));
-        await WaitForAsync(second, TransferState.Transferring);
-        sender.Cancel(second);
         await WaitForAsync(second, TransferState.Cancelled);
     }
 

@@ -982,7 +982,7 @@ public sealed class FileTransferService : IFileTransferService
                     winner = await Task.WhenAny(readTask, peerLost);
                 }
 
-                if (winner == peerLost)
+                if (winner == peerLost && !reader.TryPeek(out _))
                 {
                     throw new ReconnectNeededException();
                 }
