@@ -73,7 +73,7 @@ public sealed class ServerDeviceCoordinator
         {
             try
             {
-                _ = new AcceptTransferWindow(invite, _settings.Receive.AutoAccept);
+                new AcceptTransferWindow(invite, _settings.Receive.AutoAccept).Activate();
             }
             catch (Exception ex)
             {
