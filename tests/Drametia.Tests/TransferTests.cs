@@ -130,6 +130,26 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task ReceiverThatNeverAnswersTheHello_EndsTheSendInError()
+    {
+        await using var server = await TestServer.StartAsync();
+        var settings = SmallChunks(server.Settings());
+        settings.Transfer.PeerTimeoutSeconds = 2;
+        var sender = (await SignedInClientAsync(settings, "ana", "ana12345")).GetRequiredService<IFileTransferService>();
+        var silent = await SignedInClientAsync(SmallChunks(server.Settings()), "admin", "admin1234");
+        var sending = await sender.StartSendAsync(MakeFiles(TestEnvironment.NewDir("origen"), 1000));
+
+        // Se une y abre el canal, pero nunca contesta al saludo del emisor.
+        var signaling = silent.GetRequiredService<ISignalingService>();
+        await signaling.ConnectAsync(default);
+        var joined = await signaling.JoinTransferAsync(sending.Metadata.HumanCode, default);
+        await using var peer = await silent.GetRequiredService<IWebRtcTransportService>().CreateReceiverSessionAsync(joined.TransferId, default);
+
+        await WaitForAsync(sending, TransferState.Error, TransferState.Cancelled);
+        Assert.Equal(TransferState.Error, sending.State);
+    }
+
+    [Fact]
     public async Task ResumedTransfer_SendsOnlyTheMissingChunks()
     {
         await using var server = await TestServer.StartAsync();

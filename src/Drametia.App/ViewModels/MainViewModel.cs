@@ -38,9 +38,12 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(StartSendCommand))]
+    [NotifyCanExecuteChangedFor(nameof(StartReceiveCommand))]
     private bool _isSendingActive;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(StartSendCommand))]
+    [NotifyCanExecuteChangedFor(nameof(StartReceiveCommand))]
     private bool _isReceivingActive;
 
     [ObservableProperty]
@@ -125,7 +128,7 @@ public partial class MainViewModel : ObservableObject
         _timer.Interval = TimeSpan.FromMilliseconds(250);
         _timer.Tick += OnTimerTick;
 
-        RefreshHistoryAsync();
+        _ = RefreshHistoryAsync();
         AppLogger.Info("MainViewModel: constructor terminado.");
     }
 
@@ -152,7 +155,7 @@ public partial class MainViewModel : ObservableObject
         SyncSendFiles();
     }
 
-    private bool CanStartSend() => !IsBusy && !IsSendingActive && FilesToSend.Count > 0;
+    private bool CanStartSend() => !IsBusy && !IsSendingActive && !IsReceivingActive && FilesToSend.Count > 0;
 
     [RelayCommand(CanExecute = nameof(CanStartSend))]
     private async Task StartSendAsync()
@@ -161,6 +164,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var files = FilesToSend.ToList();
+            SyncSendFiles();
             _session = await _transfer.StartSendAsync(files);
             HumanCode = _session.Metadata.HumanCode;
             IsSendingActive = true;
@@ -178,7 +182,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private bool CanStartReceive() => !IsBusy && !string.IsNullOrWhiteSpace(ReceiveCode);
+    private bool CanStartReceive() => !IsBusy && !IsSendingActive && !IsReceivingActive && !string.IsNullOrWhiteSpace(ReceiveCode);
 
     [RelayCommand(CanExecute = nameof(CanStartReceive))]
     private async Task StartReceiveAsync()
@@ -276,8 +280,10 @@ public partial class MainViewModel : ObservableObject
 
     private void SyncSendFiles()
     {
+        // Mientras hay un envío en curso, SendFiles sigue los archivos de esa sesión.
+        bool syncProgress = !IsSendingActive;
         SendFileRows.Clear();
-        SendFiles.Clear();
+        if (syncProgress) SendFiles.Clear();
         for (int i = 0; i < FilesToSend.Count; i++)
         {
             var f = FilesToSend[i];
@@ -287,6 +293,7 @@ public partial class MainViewModel : ObservableObject
                 FullPath = f.FullPath,
                 Size = f.Size
             });
+            if (!syncProgress) continue;
             SendFiles.Add(new SendFileProgressItemViewModel
             {
                 FileIndex = i,
@@ -494,7 +501,17 @@ public partial class MainViewModel : ObservableObject
 
     private async Task RefreshHistoryAsync()
     {
-        var entries = await _history.LoadAsync();
+        List<DownloadHistoryEntry> entries;
+        try
+        {
+            entries = await _history.LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Error cargando el historial.", ex);
+            _dispatcher.TryEnqueue(() => SentHistoryStatus = ReceivedHistoryStatus = "No se pudo cargar el historial.");
+            return;
+        }
         _dispatcher.TryEnqueue(() =>
         {
             HistoryItems.Clear();

@@ -89,6 +89,7 @@ public sealed partial class AcceptTransferWindow : Window
             // start receiving.
             ConfirmPanel.Visibility = Visibility.Collapsed;
             ProgressPanel.Visibility = Visibility.Visible;
+            Closed += OnClosed;
             _ = AcceptAsync();
             return;
         }

@@ -20,6 +20,7 @@ public sealed class BooleanToVisibilityConverter : IValueConverter
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)
     {
-        return value is Visibility v && v == Visibility.Visible;
+        var isVisible = value is Visibility v && v == Visibility.Visible;
+        return Invert ? !isVisible : isVisible;
     }
 }

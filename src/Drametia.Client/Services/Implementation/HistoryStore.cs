@@ -39,8 +39,9 @@ public sealed class HistoryStore : IHistoryStore
             }
             catch (Exception ex)
             {
+                // Sin devolver una lista vacía: AppendAsync/ClearDirectionAsync la guardarían encima del historial.
                 AppLogger.Error("No se pudo leer el historial de transferencias.", ex);
-                return [];
+                throw;
             }
         }
     }

@@ -38,7 +38,7 @@ public sealed class FileService : IFileService
             }
             else if (Directory.Exists(full))
             {
-                var baseDir = Path.GetFullPath(full).TrimEnd(Path.DirectorySeparatorChar);
+                var baseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(full));
                 foreach (var file in Directory.EnumerateFiles(baseDir, "*", SearchOption.AllDirectories))
                 {
                     var fi = new FileInfo(file);
@@ -59,6 +59,7 @@ public sealed class FileService : IFileService
         catch (Exception ex)
         {
             AppLogger.Error($"Error enumerando '{path}'.", ex);
+            throw;
         }
     }
 

@@ -125,8 +125,18 @@ public sealed class FileTransferService : IFileTransferService
 
         _peerJoined.GetOrAdd(metadata.TransferId, _ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
 
-        await effective.ConnectAsync(ct);
-        await effective.CreateTransferAsync(metadata, ct);
+        try
+        {
+            await effective.ConnectAsync(ct);
+            await effective.CreateTransferAsync(metadata, ct);
+        }
+        catch
+        {
+            _peerJoined.TryRemove(metadata.TransferId, out _);
+            _activeTransfers.TryRemove(metadata.TransferId, out _);
+            CleanupSessionSignaling(metadata.TransferId);
+            throw;
+        }
         SetState(session, TransferState.WaitingForPeer);
 
         _ = Task.Run(() => RunSenderAsync(session));
@@ -148,10 +158,10 @@ public sealed class FileTransferService : IFileTransferService
         }
         AttachSessionSignaling(joined.TransferId, effective);
 
-        var peer = await _webrtc.CreateReceiverSessionAsync(joined.TransferId, ct, effective);
-
+        IWebRtcPeerSession? peer = null;
         try
         {
+            peer = await _webrtc.CreateReceiverSessionAsync(joined.TransferId, ct, effective);
             PersistedTransferState? existing = await _stateStore.LoadAsync(joined.TransferId, ct);
             if (existing is not null
                 && (existing.ChunkSizeBytes != joined.Metadata.ChunkSizeBytes || existing.TotalBytes != joined.Metadata.TotalBytes))
@@ -369,8 +379,10 @@ public sealed class FileTransferService : IFileTransferService
         finally
         {
             await SafeDisposeAsync(peer);
-            foreach (var handle in _openHandles.Values) handle.Dispose();
-            _openHandles.Clear();
+            foreach (var file in metadata.Files)
+            {
+                if (_openHandles.TryRemove(file.FullPath, out var handle)) handle.Dispose();
+            }
             _peerJoined.TryRemove(metadata.TransferId, out _);
             _activePeers.TryRemove(metadata.TransferId, out _);
             _activeTransfers.TryRemove(metadata.TransferId, out _);
@@ -464,6 +476,10 @@ public sealed class FileTransferService : IFileTransferService
             await Task.WhenAll(helloAckTask, resumeTask);
 
             return await resume.Task;
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new TimeoutException("El receptor no respondió a tiempo.");
         }
         finally
         {
@@ -1020,7 +1036,7 @@ public sealed class FileTransferService : IFileTransferService
 
             if (ctx.Stream is not null)
             {
-                await ctx.Stream.FlushAsync(ct);
+                await ctx.Stream.FlushAsync(CancellationToken.None);
                 await ctx.Stream.DisposeAsync();
             }
             ctx.Hash?.Dispose();
@@ -1142,7 +1158,9 @@ public sealed class FileTransferService : IFileTransferService
                     // Solo contabiliza (y por tanto persiste como reanudable) chunks confirmados tras
                     // verificar su propio hash; el hash final del archivo entero sigue siendo
                     // obligatorio aparte (ControlFileComplete) antes de marcar el archivo como terminado.
-                    if (ok && session.FileStates[end.FileIndex].VerifiedChunks.Add(end.ChunkIndex))
+                    bool added = false;
+                    if (ok) lock (session.Sync) { added = session.FileStates[end.FileIndex].VerifiedChunks.Add(end.ChunkIndex); }
+                    if (added)
                     {
                         lock (session.Sync)
                         {

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.SignalR.Client;
 using Drametia.Infrastructure;
 using Drametia.Models;
@@ -13,7 +14,7 @@ public sealed class SignalRSignalingService : ISignalingService, IAsyncDisposabl
     private readonly SemaphoreSlim _gate = new(1, 1);
     private TaskCompletionSource<TransferMetadataDto> _pendingJoin =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly Dictionary<Guid, TaskCompletionSource> _pendingCreates = new();
+    private readonly ConcurrentDictionary<Guid, TaskCompletionSource> _pendingCreates = new();
 
     public SignalRSignalingService(AppSettings settings, IAuthService auth)
     {
@@ -34,6 +35,12 @@ public sealed class SignalRSignalingService : ISignalingService, IAsyncDisposabl
             if (IsConnected)
             {
                 return;
+            }
+            if (_connection is not null)
+            {
+                // La conexión anterior (cerrada o reconectando) no debe seguir emitiendo eventos.
+                await _connection.DisposeAsync();
+                _connection = null;
             }
 
             var url = NormalizeUrl(_settings.Signaling.Url);
@@ -147,7 +154,7 @@ public sealed class SignalRSignalingService : ISignalingService, IAsyncDisposabl
         }
         finally
         {
-            _pendingCreates.Remove(metadata.TransferId);
+            _pendingCreates.TryRemove(metadata.TransferId, out _);
         }
     }
 
