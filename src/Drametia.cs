@@ -93,9 +93,13 @@ namespace Drametia
                 try
                 {
                     var oldPath = targetExe + ".old";
-                    try { if (System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath); } catch { }
-                    System.IO.File.Move(targetExe, oldPath);
-                    Drametia.Infrastructure.AppLogger.Info($"Apply-update: '{targetExe}' renombrado a '{oldPath}'.");
+                    // Si un intento anterior falló también en el rollback, el original solo está en .old: no se toca.
+                    if (System.IO.File.Exists(targetExe))
+                    {
+                        try { if (System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath); } catch { }
+                        System.IO.File.Move(targetExe, oldPath);
+                        Drametia.Infrastructure.AppLogger.Info($"Apply-update: '{targetExe}' renombrado a '{oldPath}'.");
+                    }
                     try
                     {
                         System.IO.File.Move(source, targetExe);

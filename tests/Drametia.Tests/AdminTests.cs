@@ -1,5 +1,6 @@
 using Drametia.Services;
 using Drametia.Services.Implementation;
+using Drametia.ViewModels;
 
 namespace Drametia.Tests;
 
@@ -42,6 +43,20 @@ public class AdminTests
         Assert.Equal(["delete_user", "update_permissions", "reset_password", "clear_change_password", "disable_user", "promote", "create_user"], actions);
         Assert.All(audit.Where(a => a.Target == "luis"), a => Assert.Equal("admin", a.Actor));
         Assert.Single((await admin.GetAuditAsync(1)).Data!);
+    }
+
+    [Fact]
+    public async Task AdminPanel_KeepsTheConfirmation_AfterRefreshingTheList()
+    {
+        await using var server = await TestServer.StartAsync();
+        var settings = server.Settings();
+        IAuthService auth = new AuthService(settings);
+        Assert.True((await auth.LoginAsync("admin", "admin1234")).IsSuccess);
+        var panel = new AdminViewModel(new UserAdminService(settings, auth), auth);
+
+        Assert.True(await panel.CreateUserAsync("marta", "temporal1", "user"));
+        Assert.Contains(panel.Users, u => u.Username == "marta");
+        Assert.Equal("Usuario 'marta' creado.", panel.StatusMessage);
     }
 
     [Fact]

@@ -30,8 +30,8 @@ public partial class AdminViewModel : ObservableObject
     [RelayCommand]
     public async Task RefreshAsync()
     {
+        // Sin vaciar StatusMessage: las operaciones dejan en él su confirmación antes de refrescar.
         IsLoading = true;
-        StatusMessage = string.Empty;
         try
         {
             var result = await _admin.GetUsersAsync();

@@ -68,7 +68,12 @@ public sealed class ServerDeviceCoordinator
             }
         }
         var dispatcher = GetUiDispatcher();
-        if (dispatcher is null) return;
+        if (dispatcher is null)
+        {
+            // Sin ventana todavía: un reenvío de la misma invitación debe poder mostrarse.
+            lock (_sync) { _handledInvites.Remove(key); }
+            return;
+        }
         dispatcher.TryEnqueue(() =>
         {
             try

@@ -397,12 +397,14 @@ public sealed partial class MainView : UserControl
     /// </summary>
     private async Task<bool> PromptPasswordChangeAsync(IAuthService auth)
     {
+        // El error del intento anterior se muestra en el diálogo siguiente.
+        var error = string.Empty;
         while (true)
         {
             var currentBox = new PasswordBox { PlaceholderText = "Contraseña actual" };
             var newBox = new PasswordBox { PlaceholderText = "Nueva contraseña (mín. 8 caracteres)" };
             var confirmBox = new PasswordBox { PlaceholderText = "Repite la nueva contraseña" };
-            var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 231, 76, 60)) };
+            var errorText = new TextBlock { Text = error, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 231, 76, 60)) };
 
             var panel = new StackPanel { Spacing = 8 };
             panel.Children.Add(new TextBlock { Text = "Un administrador requiere que elijas una contraseña nueva antes de continuar.", TextWrapping = TextWrapping.Wrap });
@@ -426,12 +428,12 @@ public sealed partial class MainView : UserControl
 
             if (await dialog.ShowAsync() != ContentDialogResult.Primary) return false;
 
-            if (newBox.Password.Length < 8) { errorText.Text = "La nueva contraseña debe tener al menos 8 caracteres."; continue; }
-            if (newBox.Password != confirmBox.Password) { errorText.Text = "Las contraseñas nuevas no coinciden."; continue; }
+            if (newBox.Password.Length < 8) { error = "La nueva contraseña debe tener al menos 8 caracteres."; continue; }
+            if (newBox.Password != confirmBox.Password) { error = "Las contraseñas nuevas no coinciden."; continue; }
 
             var result = await auth.ChangePasswordAsync(currentBox.Password, newBox.Password);
             if (result.IsSuccess) return true;
-            errorText.Text = result.Failure switch
+            error = result.Failure switch
             {
                 LoginFailureReason.InvalidCredentials => "La contraseña actual es incorrecta.",
                 LoginFailureReason.RateLimited => "Demasiados intentos. Espera un minuto.",

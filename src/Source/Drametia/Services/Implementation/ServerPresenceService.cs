@@ -69,7 +69,7 @@ public sealed class ServerPresenceService : IServerPresenceService, IAsyncDispos
             return;
         }
 
-        _cts = new CancellationTokenSource();
+        var cts = _cts = new CancellationTokenSource();
 
         var connection = new HubConnectionBuilder()
             .WithUrl(baseUrl, options => options.AccessTokenProvider = () => Task.FromResult<string?>(_auth.Token))
@@ -100,6 +100,13 @@ public sealed class ServerPresenceService : IServerPresenceService, IAsyncDispos
             _cts.Cancel();
             _cts.Dispose();
             _cts = null;
+            return;
+        }
+
+        if (cts.IsCancellationRequested)
+        {
+            // StopAsync llegó mientras se conectaba: nada de lo iniciado debe quedar vivo.
+            await connection.DisposeAsync();
             return;
         }
 

@@ -235,7 +235,7 @@ namespace Drametia.Services.Implementation
                 global::Drametia.Infrastructure.AppLogger.Info($"Sesión iniciada como {dto.Username} (rol={dto.Role}).");
                 return LoginResult.Success;
             }
-            catch (global::System.Exception ex)
+            catch (global::System.Exception ex) when (!ct.IsCancellationRequested)
             {
                 global::Drametia.Infrastructure.AppLogger.Warn("No se pudo iniciar sesión: " + ex.Message);
                 return new LoginResult(LoginFailureReason.ServerUnavailable, 0);
@@ -293,7 +293,7 @@ namespace Drametia.Services.Implementation
                 global::Drametia.Infrastructure.AppLogger.Info("Contraseña cambiada y sesión renovada.");
                 return LoginResult.Success;
             }
-            catch (global::System.Exception ex)
+            catch (global::System.Exception ex) when (!ct.IsCancellationRequested)
             {
                 global::Drametia.Infrastructure.AppLogger.Warn("No se pudo cambiar la contraseña: " + ex.Message);
                 return new LoginResult(LoginFailureReason.ServerUnavailable, 0);

@@ -140,7 +140,7 @@ public sealed class UserAdminService : IUserAdminService
             ApiErrorDto? error = Deserialize(responseBody, AdminJsonContext.Default.ApiErrorDto);
             return (code, error?.Error, null);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             AppLogger.Warn("Error de red al llamar a " + path + ": " + ex.Message);
             return (0, "No se pudo contactar con el servidor. Revisa tu conexión.", null);
