@@ -175,19 +175,22 @@ public sealed partial class LanDiscoveryViewModel : ObservableObject
     {
         if (IsFirewallBusy) return;
         IsFirewallBusy = true;
+        string? error = null;
         try
         {
             var result = await action();
-            if (!result.Ok) FirewallStatusText = "Permisos de red: " + result.Error;
+            if (!result.Ok) error = "Permisos de red: " + result.Error;
         }
         catch (Exception ex)
         {
             AppLogger.Error("Error gestionando las reglas del firewall.", ex);
-            FirewallStatusText = "Permisos de red: " + ex.Message;
+            error = "Permisos de red: " + ex.Message;
         }
         finally
         {
             RefreshFirewallStatus();
+            // El motivo del fallo queda a la vista en lugar del estado genérico.
+            if (error is not null) FirewallStatusText = error;
             IsFirewallBusy = false;
         }
     }
@@ -256,6 +259,7 @@ public sealed partial class LanDiscoveryViewModel : ObservableObject
             IsSendingActive = false;
             _session = null;
             _lastBytes = 0;
+            SendNextPending();
         }
     }
 
@@ -311,7 +315,18 @@ public sealed partial class LanDiscoveryViewModel : ObservableObject
             IsSendingActive = false;
             SendTargetText = string.Empty;
             ConsumePendingContent();
+            SendNextPending();
         }
+    }
+
+    /// <summary>Arranca el siguiente envío de la cola, si lo hay.</summary>
+    private void SendNextPending()
+    {
+        if (_pendingQueue.Count == 0) return;
+        var next = _pendingQueue.Dequeue();
+        OnPropertyChanged(nameof(HasPendingQueue));
+        OnPropertyChanged(nameof(PendingQueueLabel));
+        _ = SendContentCoreAsync(next.Device, next.Files, next.Text);
     }
 
     private void ConsumePendingContent()

@@ -54,6 +54,7 @@ public sealed partial class AcceptConnectionWindow : Window
         if (_remaining <= 0)
         {
             _timer?.Stop();
+            _decided = true;
             Reject();
             return;
         }
@@ -104,7 +105,14 @@ public sealed partial class AcceptConnectionWindow : Window
         Close();
     }
 
-    private void OnClosed(object sender, WindowEventArgs args) => _timer?.Stop();
+    private void OnClosed(object sender, WindowEventArgs args)
+    {
+        _timer?.Stop();
+        // Cerrar desde la barra de título sin decidir también rechaza, para no dejar la solicitud colgada.
+        if (_decided) return;
+        _decided = true;
+        _connections.Reject(_incoming, "El destinatario rechazó la solicitud de conexión.");
+    }
 
     /// <summary>
     /// Adapta la ventana al área de trabajo del monitor principal.

@@ -27,7 +27,7 @@ public sealed partial class LanTransferCoordinator
                     DefaultButton = ContentDialogButton.Primary,
                     XamlRoot = root,
                 };
-                if (await dialog.ShowAsync() == ContentDialogResult.Primary) await AcceptAsync(offer);
+                if (await ShowOneAtATimeAsync(dialog) == ContentDialogResult.Primary) await AcceptAsync(offer);
                 else offer.Reject();
             }))
         {
@@ -49,7 +49,7 @@ public sealed partial class LanTransferCoordinator
                 CloseButtonText = "Cerrar",
                 XamlRoot = root,
             };
-            if (await dialog.ShowAsync() == ContentDialogResult.Primary)
+            if (await ShowOneAtATimeAsync(dialog) == ContentDialogResult.Primary)
             {
                 var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
                 package.SetText(text.Text);
@@ -67,6 +67,16 @@ public sealed partial class LanTransferCoordinator
 
     partial void ShowConnection(LanConnection connection) =>
         Enqueue(() => _ = new LanConnectionWindow(connection));
+
+    // WinUI solo admite un ContentDialog abierto a la vez: una segunda oferta o texto espera a que se cierre el anterior.
+    private static readonly SemaphoreSlim DialogGate = new(1, 1);
+
+    private static async Task<ContentDialogResult> ShowOneAtATimeAsync(ContentDialog dialog)
+    {
+        await DialogGate.WaitAsync();
+        try { return await dialog.ShowAsync(); }
+        finally { DialogGate.Release(); }
+    }
 
     private static bool Enqueue(DispatcherQueueHandler action)
     {

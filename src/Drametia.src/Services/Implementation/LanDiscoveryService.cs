@@ -44,9 +44,10 @@ public sealed class LanDiscoveryService : ILanDiscoveryService
     {
         if (_cts is not null) return Task.CompletedTask;
         _ui = SynchronizationContext.Current;
+        UdpClient? udp = null;
         try
         {
-            var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
+            udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             udp.Client.Bind(new IPEndPoint(IPAddress.Any, _settings.UdpPort));
             _udp = udp;
@@ -54,6 +55,7 @@ public sealed class LanDiscoveryService : ILanDiscoveryService
         catch (Exception ex)
         {
             AppLogger.Error($"No se pudo abrir el puerto UDP de descubrimiento ({_settings.UdpPort}).", ex);
+            udp?.Dispose();
             return Task.CompletedTask;
         }
         _cts = new CancellationTokenSource();

@@ -35,6 +35,8 @@ public sealed class FirewallRuleService
     private const int NetFwActionBlock = 0;
     /// <summary>Perfil privado (NET_FW_PROFILE2_PRIVATE = 2).</summary>
     private const int NetFwProfilePrivate = 2;
+    /// <summary>Perfil público (NET_FW_PROFILE2_PUBLIC = 4).</summary>
+    private const int NetFwProfilePublic = 4;
 
     /// <summary>Indica si el usuario actual es Administrador.</summary>
     public static bool IsCurrentUserAdministrator()
@@ -81,7 +83,7 @@ public sealed class FirewallRuleService
             var privateProfile = (profiles & NetFwProfilePrivate) != 0;
             if (action == NetFwActionAllow)
             {
-                hasAllowPublic = true;
+                if ((profiles & NetFwProfilePublic) != 0) hasAllowPublic = true;
                 if (privateProfile) hasAllowPrivate = true;
             }
             else if (action == NetFwActionBlock)

@@ -180,10 +180,11 @@ public sealed class LanConnectionService : IAsyncDisposable
         {
             result = await decision.Task.WaitAsync(timeout.Token);
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
             wire.MessageReceived -= OnMessage;
             await wire.DisposeAsync();
+            if (ct.IsCancellationRequested) throw;
             throw new TimeoutException("El destinatario no respondió a la solicitud de conexión.");
         }
         finally

@@ -79,7 +79,11 @@ public sealed partial class LanConnectionViewModel : ObservableObject
             Timestamp = DateTimeOffset.Now,
         });
         try { Connection.SendChat(text); }
-        catch (Exception ex) { AppLogger.Debug($"No se pudo enviar el mensaje: {ex.Message}"); }
+        catch (Exception ex)
+        {
+            AppLogger.Debug($"No se pudo enviar el mensaje: {ex.Message}");
+            NoticeCenter.Show("No se pudo enviar el mensaje a " + Connection.PeerLabel + ".");
+        }
         ChatText = string.Empty;
     }
 
