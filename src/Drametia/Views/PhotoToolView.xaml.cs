@@ -82,19 +82,27 @@ public sealed partial class PhotoToolView : UserControl
         var file = await picker.PickSingleFileAsync();
         if (file == null) return;
 
-        _sourceFile = file;
-        _sourceBytes = await ReadAllBytesAsync(file);
-        _resultBytes = null;
-        _svgText = null;
-        _resultExt = "";
-        ResultCard.Visibility = Visibility.Collapsed;
-        SaveButton.IsEnabled = false;
-        SourceInfoText.Text = $"{file.Name} · {_sourceBytes.Length / 1024.0:0.#} KB";
+        try
+        {
+            _sourceFile = file;
+            _sourceBytes = await ReadAllBytesAsync(file);
+            _resultBytes = null;
+            _svgText = null;
+            _resultExt = "";
+            ResultCard.Visibility = Visibility.Collapsed;
+            SaveButton.IsEnabled = false;
+            SourceInfoText.Text = $"{file.Name} · {_sourceBytes.Length / 1024.0:0.#} KB";
 
-        var ss = OriginalImage;
-        ss.Source = await ToBitmapImageAsync(_sourceBytes);
-        OriginalImage.Visibility = Visibility.Visible;
-        StatusText.Text = "";
+            var ss = OriginalImage;
+            ss.Source = await ToBitmapImageAsync(_sourceBytes);
+            OriginalImage.Visibility = Visibility.Visible;
+            StatusText.Text = "";
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Error abriendo la imagen.", ex);
+            StatusText.Text = "Error: " + ex.Message;
+        }
     }
 
     private async void OnProcessBackground(object sender, RoutedEventArgs e)
@@ -103,7 +111,7 @@ public sealed partial class PhotoToolView : UserControl
         SetBusy(true, "Quitando el fondo...");
         try
         {
-            var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
+            using var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
             int w = decoded.PixelWidth, h = decoded.PixelHeight;
             var bytes = GetPixels(decoded);
 
@@ -142,7 +150,7 @@ public sealed partial class PhotoToolView : UserControl
             uint? maxWidth = null;
             if (int.TryParse(MaxWidthBox.Text, out int mw) && mw > 0) maxWidth = (uint)mw;
 
-            var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
+            using var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
             SoftwareBitmap output;
             if (maxWidth is { } mxv && mxv < decoded.PixelWidth)
             {
@@ -180,7 +188,7 @@ public sealed partial class PhotoToolView : UserControl
         SetBusy(true, "Cambiando el tamaño...");
         try
         {
-            var natural = await DecodeAsync(file, BitmapAlphaMode.Straight);
+            using var natural = await DecodeAsync(file, BitmapAlphaMode.Straight);
             uint? reqW = TryParseUint(ResizeWidthBox.Text);
             uint? reqH = TryParseUint(ResizeHeightBox.Text);
             bool keep = KeepAspectBox.IsChecked == true;
@@ -203,7 +211,7 @@ public sealed partial class PhotoToolView : UserControl
                 return;
             }
 
-            var resized = await DecodeResizedAsync(file, reqW!.Value, reqH!.Value, BitmapAlphaMode.Straight);
+            using var resized = await DecodeResizedAsync(file, reqW!.Value, reqH!.Value, BitmapAlphaMode.Straight);
             _resultBytes = await EncodePngAsync(GetPixels(resized), resized.PixelWidth, resized.PixelHeight);
             _resultExt = ".png";
             _svgText = null;
@@ -226,7 +234,7 @@ public sealed partial class PhotoToolView : UserControl
         SetBusy(true, "Convirtiendo a ICO...");
         try
         {
-            var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
+            using var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight);
             int w = decoded.PixelWidth, h = decoded.PixelHeight;
             if ((long)w * h > 30_000_000)
             {
@@ -271,7 +279,7 @@ public sealed partial class PhotoToolView : UserControl
         SetBusy(true, "Vectorizando...");
         try
         {
-            var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight, colorManage: false);
+            using var decoded = await DecodeAsync(file, BitmapAlphaMode.Straight, colorManage: false);
             int w = decoded.PixelWidth, h = decoded.PixelHeight;
             if (w * h > 4_000_000)
             {
@@ -318,12 +326,20 @@ public sealed partial class PhotoToolView : UserControl
         var dest = await picker.PickSaveFileAsync();
         if (dest == null) return;
 
-        if (_svgText != null)
-            await FileIO.WriteTextAsync(dest, _svgText);
-        else if (_resultBytes != null)
-            await FileIO.WriteBytesAsync(dest, _resultBytes);
+        try
+        {
+            if (_svgText != null)
+                await FileIO.WriteTextAsync(dest, _svgText);
+            else if (_resultBytes != null)
+                await FileIO.WriteBytesAsync(dest, _resultBytes);
 
-        StatusText.Text = "Guardado en " + dest.Name;
+            StatusText.Text = "Guardado en " + dest.Name;
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Error guardando la imagen.", ex);
+            StatusText.Text = "Error: " + ex.Message;
+        }
     }
 
     // ------------------------------------------------------------------
@@ -425,15 +441,17 @@ public sealed partial class PhotoToolView : UserControl
     {
         using var stream = await file.OpenAsync(FileAccessMode.Read);
         var decoder = await BitmapDecoder.CreateAsync(stream);
+        // width/height son de la imagen ya orientada (como DecodeAsync); el escalado se define antes del giro EXIF.
+        bool rotated = decoder.OrientedPixelWidth != decoder.PixelWidth;
         var transform = new BitmapTransform
         {
-            ScaledWidth = width,
-            ScaledHeight = height,
+            ScaledWidth = rotated ? height : width,
+            ScaledHeight = rotated ? width : height,
             InterpolationMode = BitmapInterpolationMode.Fant
         };
         return await decoder.GetSoftwareBitmapAsync(
             BitmapPixelFormat.Bgra8, alphaMode, transform,
-            ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage);
+            ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
     }
 
     private static byte[] GetPixels(SoftwareBitmap bitmap)
@@ -669,7 +687,7 @@ public sealed partial class PhotoToolView : UserControl
             {
                 ci = colors.Count;
                 colorIndex[key] = ci;
-                colors.Add((px[o], px[o + 1], px[o + 2]));
+                colors.Add((px[o + 2], px[o + 1], px[o])); // los píxeles son BGRA
             }
             ids[i] = ci;
         }
