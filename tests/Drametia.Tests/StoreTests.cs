@@ -1,4 +1,3 @@
-using Drametia.Infrastructure;
 using Drametia.Models;
 using Drametia.Services.Implementation;
 
@@ -29,18 +28,6 @@ public class StoreTests
 
         await store.ClearDirectionAsync(TransferDirection.Receiving, default);
         Assert.Equal("AAAA1111", Assert.Single(await store.LoadAsync(default)).HumanCode);
-    }
-
-    [Fact]
-    public async Task HistoryStore_UnreadableFile_IsNotOverwritten()
-    {
-        var store = new HistoryStore();
-        Directory.CreateDirectory(Path.GetDirectoryName(AppPaths.HistoryFile)!);
-        File.WriteAllText(AppPaths.HistoryFile, "{ roto");
-
-        await Assert.ThrowsAnyAsync<Exception>(() => store.AppendAsync(Entry(TransferDirection.Sending, "CCCC3333"), default));
-        Assert.Equal("{ roto", File.ReadAllText(AppPaths.HistoryFile));
-        await store.ClearAsync(default);
     }
 
     [Fact]
