@@ -421,13 +421,7 @@ public sealed partial class LanDiscoveryViewModel : ObservableObject
             };
 
             // Dequeue next pending send if any
-            if (_pendingQueue.Count > 0)
-            {
-                var next = _pendingQueue.Dequeue();
-                OnPropertyChanged(nameof(HasPendingQueue));
-                OnPropertyChanged(nameof(PendingQueueLabel));
-                _ = SendContentCoreAsync(next.Device, next.Files, next.Text);
-            }
+            SendNextPending();
         }
     }
 
