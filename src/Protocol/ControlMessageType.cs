@@ -1,21 +1,18 @@
-using System;
-using System.Text.Json.Serialization;
-
 namespace Drametia.Protocol;
 
-/// <summary>Type of control message.</summary>
+/// <summary>Tipo de mensaje de control.</summary>
 public enum ControlMessageType
 {
-    Hello,              // Sender → Receiver (bei RTC-Open)
-    HelloAck,           // Receiver → Sender
-    Resume,             // Receiver → Sender (Statusangabe)
-    ChunkBegin,         // Sender → Receiver
-    ChunkEnd,           // Sender → Receiver
-    ChunkAck,           // Receiver → Sender
-    FileComplete,       // Sender → Receiver (nach allen Chunks)
-    FileAck,            // Receiver → Sender
-    TransferComplete,   // Sender → Receiver (finaler Ack)
-    Cancel,             // beide Richtungen (ganze Übertragung)
-    FileCancel,         // beide Richtungen (einzelne Datei entfernen)
-    Error               // beide Richtungen
+    Hello,              // Emisor → receptor (al abrirse el canal)
+    HelloAck,           // Receptor → emisor
+    Resume,             // Receptor → emisor (estado)
+    ChunkBegin,         // Emisor → receptor
+    ChunkEnd,           // Emisor → receptor
+    ChunkAck,           // Receptor → emisor
+    FileComplete,       // Emisor → receptor (tras todos los trozos)
+    FileAck,            // Receptor → emisor
+    TransferComplete,   // Emisor → receptor (confirmación final)
+    Cancel,             // en ambos sentidos (toda la transferencia)
+    FileCancel,         // en ambos sentidos (quitar un archivo)
+    Error               // en ambos sentidos
 }

@@ -1,8 +1,7 @@
-namespace Drametia.Protocol
-{
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Drametia.Protocol.ControlMessage))]
-    public partial class ControlMessagesJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
-}
+using System.Text.Json.Serialization;
+
+namespace Drametia.Protocol;
+
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(ControlMessage))]
+public partial class ControlMessagesJsonContext : JsonSerializerContext;

@@ -10,49 +10,48 @@ using Drametia.Protocol;
 namespace Drametia.Services;
 
 /// <summary>
-/// P2P-Signalisierung via Cloudflare Worker WebSocket.
-/// Kommuniziert mit dem LAN-Signaling-Server für WebRTC-Handshake.
+/// Señalización P2P: habla con el servidor de signaling para el saludo WebRTC.
 /// </summary>
 public interface ISignalingService : IAsyncDisposable
 {
-    /// <summary>Ob die Verbindung zum Signaling-Server besteht.</summary>
+    /// <summary>Indica si hay conexión con el servidor de signaling.</summary>
     bool IsConnected { get; }
 
-    /// <summary>Event wenn eine Signal-Nachricht empfangen wurde.</summary>
+    /// <summary>Se lanza al recibir un mensaje de señalización.</summary>
     event EventHandler<SignalingEventArgs>? MessageReceived;
 
-    /// <summary>Event bei Verbindungsstatus-Änderung.</summary>
+    /// <summary>Se lanza cuando cambia el estado de la conexión.</summary>
     event EventHandler<bool>? ConnectionStateChanged;
 
-    /// <summary>Verbindet mit dem Signaling-Server.</summary>
+    /// <summary>Conecta con el servidor de signaling.</summary>
     Task ConnectAsync(CancellationToken ct);
 
-    /// <summary>Erstellt einen neuen Transfer und gibt die Transfer-ID + Code zurück.</summary>
+    /// <summary>Crea una transferencia nueva y devuelve su id y su código.</summary>
     Task<TransferCreatedResult> CreateTransferAsync(TransferMetadata metadata, CancellationToken ct);
 
-    /// <summary>Tritt einem Transfer anhand des Codes bei.</summary>
+    /// <summary>Se une a una transferencia por su código.</summary>
     Task<TransferJoinResult> JoinTransferAsync(string humanCode, CancellationToken ct);
 
-    /// <summary>Löst einen Transfer-Code auf (ohne beizutreten).</summary>
+    /// <summary>Resuelve un código de transferencia (sin unirse).</summary>
     Task<TransferMetadata?> ResolveCodeAsync(string humanCode, CancellationToken ct);
 
-    /// <summary>Sendet ein Signaling-Event (Offer/Answer/Candidate).</summary>
+    /// <summary>Envía una descripción SDP (offer/answer).</summary>
     Task SendDescriptionAsync(Guid transferId, string sdp, string sdpType, CancellationToken ct);
 
-    /// <summary>Sendet einen ICE-Candidate.</summary>
+    /// <summary>Envía un candidato ICE.</summary>
     Task SendCandidateAsync(Guid transferId, string candidate, string? mid, CancellationToken ct);
 
-    /// <summary>Signalisiert "bereit zum Empfang".</summary>
+    /// <summary>Avisa de que está listo para recibir.</summary>
     Task NotifyReadyAsync(Guid transferId, CancellationToken ct);
 
-    /// <summary>Verlässt den Transfer-Raum.</summary>
+    /// <summary>Sale de la sala de la transferencia.</summary>
     Task LeaveAsync(Guid transferId, CancellationToken ct);
 
-    /// <summary>Trennt die Verbindung.</summary>
+    /// <summary>Cierra la conexión.</summary>
     Task DisconnectAsync();
 }
 
-/// <summary>Typ der Signaling-Nachricht.</summary>
+/// <summary>Tipo del mensaje de señalización.</summary>
 public enum SignalingMessageKind
 {
     RemoteDescription,
