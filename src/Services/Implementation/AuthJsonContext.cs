@@ -1,13 +1,10 @@
-namespace Drametia.Services.Implementation
-{
-    using global::System.Text.Json.Serialization;
+using System.Text.Json.Serialization;
 
-    [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
-    [JsonSerializable(typeof(global::Drametia.Services.Implementation.LoginRequest))]
-    [JsonSerializable(typeof(global::Drametia.Services.Implementation.ChangePasswordRequest))]
-    [JsonSerializable(typeof(global::Drametia.Services.Implementation.LoginResponse))]
-    [JsonSerializable(typeof(global::Drametia.Services.Implementation.AuthTokenData))]
-    public partial class AuthJsonContext : JsonSerializerContext
-    {
-    }
-}
+namespace Drametia.Services.Implementation;
+
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(ChangePasswordRequest))]
+[JsonSerializable(typeof(LoginResponse))]
+[JsonSerializable(typeof(AuthTokenData))]
+public partial class AuthJsonContext : JsonSerializerContext;
