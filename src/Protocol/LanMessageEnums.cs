@@ -1,34 +1,31 @@
-using System.Text.Json.Serialization;
-using Drametia.Models;
-
 namespace Drametia.Protocol;
 
-/// <summary>Typ der LAN-Datagram-Nachricht.</summary>
+/// <summary>Tipo de mensaje de la red local (datagrama).</summary>
 public enum LanMessageType
 {
-    Announce,   // periodische Ankündigung
-    Query,      // Anfrage: bitte sofort antworten
-    Bye,        // verlasse den LAN
-    Offer,      // Transfer-Angebot (mit Code + Metadaten)
-    Accept,     // Angebot angenommen
-    Reject,     // Angebot abgelehnt
-    Signal,     // WebRTC-Signal (SDP / ICE)
-    Cancel,     // Transfer abgebrochen
-    Connect,          // direkter Tunnel-Verbindungsaufbau
-    ConnectAccepted,  // Verbindungsaufbau angenommen
-    ConnectRejected,  // Verbindungsaufbau abgelehnt
-    Text,              // Einzel-Sofortnachricht
-    Chat,              // Chatroomnachricht
-    ConnectionClosed   // Tunnel geschlossen
+    Announce,   // anuncio periódico
+    Query,      // consulta: responder enseguida
+    Bye,        // sale de la red local
+    Offer,      // oferta de transferencia (con código y metadatos)
+    Accept,     // oferta aceptada
+    Reject,     // oferta rechazada
+    Signal,     // señal WebRTC (SDP / ICE)
+    Cancel,     // transferencia cancelada
+    Connect,          // solicitud de conexión directa
+    ConnectAccepted,  // conexión aceptada
+    ConnectRejected,  // conexión rechazada
+    Text,              // mensaje de texto suelto
+    Chat,              // mensaje de chat
+    ConnectionClosed   // conexión cerrada
 }
 
-/// <summary>Signaltyp für WebRTC-Handshake (SDP + ICE Candidates).</summary>
+/// <summary>Tipo de señal del saludo WebRTC (SDP y candidatos ICE).</summary>
 public enum SignalType
 {
-    Description,  // SDP Offer/Answer
-    Candidate,    // ICE Candidate
-    Ready,        // Ready-Signal
-    Reject,       // Ablehnung
-    Leave,        // Peer hat den Raum verlassen
-    Error         // Fehlermeldung
+    Description,  // SDP offer/answer
+    Candidate,    // candidato ICE
+    Ready,        // listo
+    Reject,       // rechazo
+    Leave,        // el par salió de la sala
+    Error         // mensaje de error
 }
