@@ -1,7 +1,3 @@
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Drametia.Services;
-
 namespace Drametia.Views;
 
 /// <summary>The photo tool the user picks from the menu.</summary>
