@@ -52,7 +52,7 @@ public static class AppLogger
                 }
                 catch
                 {
-                    // Cleanup должен быть best-effort.
+                    // La limpieza es de mejor esfuerzo.
                 }
             }
         }

@@ -30,6 +30,6 @@ public static class AppPaths
 
     public static string HistoryFile => Path.Combine(AppDataDir, "history.json");
 
-    /// <summary>Пользовательские настройки.</summary>
+    /// <summary>Ajustes del usuario.</summary>
     public static string UserSettingsFile => Path.Combine(AppDataDir, "user.settings.json");
 }

@@ -20,7 +20,7 @@ public sealed class AppSettings
 
     public bool LanVisible { get; set; } = true;
 
-    /// <summary>Пользователь уже пропустил настройку правил брандмауэра.</summary>
+    /// <summary>El usuario ya omitió la configuración de las reglas del firewall.</summary>
     public bool FirewallSetupSkipped { get; set; }
 }
 
@@ -83,15 +83,15 @@ public sealed class TransferSettings
 
 public sealed class AppearanceSettings
 {
-    /// <summary>Файл логотипа в Assets/.</summary>
+    /// <summary>Archivo del logo en Assets/.</summary>
     public string LogoFile { get; set; } = "Assets/Drametia-logo.png";
 
-    /// <summary>Файл иконки в Assets/.</summary>
+    /// <summary>Archivo del icono en Assets/.</summary>
     public string IconFile { get; set; } = "Assets/Drametia.ico";
 }
 
 public sealed class ReceiveSettings
 {
-    /// <summary>Принимать входящие файлы без диалога подтверждения.</summary>
+    /// <summary>Acepta los archivos entrantes sin el diálogo de confirmación.</summary>
     public bool AutoAccept { get; set; }
 }
