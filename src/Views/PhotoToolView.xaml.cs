@@ -94,7 +94,7 @@ public sealed partial class PhotoToolView : UserControl
             SourceInfoText.Text = $"{file.Name} · {_sourceBytes.Length / 1024.0:0.#} KB";
 
             var ss = OriginalImage;
-            ss.Source = await ToBitmapImageAsync(_sourceBytes);
+            ss.Source = await ImageUtils.ToBitmapImageAsync(_sourceBytes);
             OriginalImage.Visibility = Visibility.Visible;
             StatusText.Text = "";
         }
@@ -366,7 +366,7 @@ public sealed partial class PhotoToolView : UserControl
 
     private async Task ShowResultImageAsync(byte[] bytes, byte[]? previewBytes = null)
     {
-        ResultImage.Source = await ToBitmapImageAsync(previewBytes ?? bytes);
+        ResultImage.Source = await ImageUtils.ToBitmapImageAsync(previewBytes ?? bytes);
         ResultImage.Visibility = Visibility.Visible;
         SvgOutputText.Visibility = Visibility.Collapsed;
         ResultCard.Visibility = Visibility.Visible;
@@ -406,20 +406,11 @@ public sealed partial class PhotoToolView : UserControl
         return bytes;
     }
 
-    private static async Task<BitmapImage> ToBitmapImageAsync(byte[] bytes)
-    {
-        using var ms = new MemoryStream(bytes);
-        using var stream = ms.AsRandomAccessStream();
-        var image = new BitmapImage();
-        await image.SetSourceAsync(stream);
-        return image;
-    }
-
-    private static async Task<Microsoft.UI.Xaml.Media.Imaging.SvgImageSource> ToSvgImageSourceAsync(string svg)
+    private static async Task<SvgImageSource> ToSvgImageSourceAsync(string svg)
     {
         using var ms = new MemoryStream(Encoding.UTF8.GetBytes(svg));
         using var stream = ms.AsRandomAccessStream();
-        var source = new Microsoft.UI.Xaml.Media.Imaging.SvgImageSource();
+        var source = new SvgImageSource();
         source.RasterizePixelWidth = 1000;
         source.RasterizePixelHeight = 1000;
         await source.SetSourceAsync(stream);
